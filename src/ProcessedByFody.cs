@@ -1,0 +1,5 @@
+internal class ProcessedByFody
+{
+    internal const string FodyVersion = "3.3.2.0";
+    internal const string Costura = "3.2.0.0";
+}
