@@ -24,6 +24,8 @@ namespace SMUpdater
 
         static void Main(string[] args)
         {
+            AssemblyLoader.Attach();
+
             //Arg[0] will be update path to make it easy to point to another directory
             string updatePath = args[0];
 
