@@ -20,23 +20,23 @@ using System.IO.Compression;
                 byte[] byte1 = new byte[8192];
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@"http://files.star-made.org/checksum");
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-
-                Stream resStream = response.GetResponseStream();
-
-                string tempString = null;
-                int count = 0;
-
-                do
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (Stream resStream = response.GetResponseStream())
                 {
-                    count = resStream.Read(byte1, 0, byte1.Length);
-                    if (count != 0)
+                    string tempString = null;
+                    int count = 0;
+
+                    do
                     {
-                        tempString = Encoding.ASCII.GetString(byte1, 0, count);
-                        sb.Append(tempString);
+                        count = resStream.Read(byte1, 0, byte1.Length);
+                        if (count != 0)
+                        {
+                            tempString = Encoding.ASCII.GetString(byte1, 0, count);
+                            sb.Append(tempString);
+                        }
                     }
+                    while (count > 0);
                 }
-                while (count > 0);
 
                 StringReader stringReader = new StringReader(sb.ToString());
                 string hacked_result = string.Empty;
@@ -71,23 +71,23 @@ using System.IO.Compression;
                 byte[] byte1 = new byte[8192];
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@"http://files.star-made.org/checksum");
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-
-                Stream resStream = response.GetResponseStream();
-
-                string tempString = null;
-                int count = 0;
-
-                do
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (Stream resStream = response.GetResponseStream())
                 {
-                    count = resStream.Read(byte1, 0, byte1.Length);
-                    if (count != 0)
+                    string tempString = null;
+                    int count = 0;
+
+                    do
                     {
-                        tempString = Encoding.ASCII.GetString(byte1, 0, count);
-                        sb.Append(tempString);
+                        count = resStream.Read(byte1, 0, byte1.Length);
+                        if (count != 0)
+                        {
+                            tempString = Encoding.ASCII.GetString(byte1, 0, count);
+                            sb.Append(tempString);
+                        }
                     }
+                    while (count > 0);
                 }
-                while (count > 0);
 
                 StringReader stringReader = new StringReader(sb.ToString());
                 string hacked_result = string.Empty;

@@ -26,6 +26,12 @@ namespace SMUpdater
         {
             AssemblyLoader.Attach();
 
+            if (args.Length == 0)
+            {
+                Console.WriteLine("Usage: SMUpdater.exe <update path>/ [branch=NAME] [force]");
+                return;
+            }
+
             //Arg[0] will be update path to make it easy to point to another directory
             string updatePath = args[0];
 
@@ -61,6 +67,8 @@ namespace SMUpdater
                 //The local location of the other file
                 Entry entry = latestChecksums.entries[i];
                 string filePath = updatePath + entry.path;
+                if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(updatePath + "./")))
+                    continue; //Never write outside the update path
 
                 //Check if the locat file exists
                 if (!File.Exists(filePath)|| force) //Doesnt exist - download it - else see if file data is the same
