@@ -37,10 +37,10 @@ internal class SMDeltaUpdate
 
     public static Checksums GetLatestChecksums(string branch)
     {
-        string direcotry = GetLatestName(branch);
+        string directory = GetLatestName(branch);
 
         //checksums.json
-        string uri = string.Format("{0}{1}/{2}", rootURL, direcotry, "checksums.json");
+        string uri = string.Format("{0}{1}/{2}", rootURL, directory, "checksums.json");
 
         string Data = new WebClient().DownloadString(uri);
         Checksums checksums = JsonConvert.DeserializeObject<Checksums>(Data);
@@ -55,9 +55,9 @@ internal class SMDeltaUpdate
 
         string[] lastRow = build_entries[build_entries.Length - 1].Split(' ');
 
-        string direcotry = lastRow[lastRow.Length-1].Replace("\n", string.Empty);
+        string directory = lastRow[lastRow.Length-1].Replace("\n", string.Empty);
 
-        return direcotry;
+        return directory;
     }
 
     public static Checksums GetLatestChecksums(BuildIndex BI)

@@ -11,7 +11,7 @@ namespace SMUpdater
 {
     class Program
     {
-        public static List<DownloadListEntry> filesToDownlad = new List<DownloadListEntry>();
+        public static List<DownloadListEntry> filesToDownload = new List<DownloadListEntry>();
         public static string branch = "release"; //Downloads release build by default
         public static string latestName;
         public static bool force = false;
@@ -58,7 +58,7 @@ namespace SMUpdater
 
 
             //Clear previous file list
-            filesToDownlad.Clear();
+            filesToDownload.Clear();
 
             Console.WriteLine("Verifying local files");
 
@@ -88,12 +88,12 @@ namespace SMUpdater
             }
 
             //If files need to be dowloaded - download them async
-            if (filesToDownlad.Count > 0)
+            if (filesToDownload.Count > 0)
             {
                 Console.WriteLine();
-                Console.WriteLine(string.Format("{0} Files need updating", filesToDownlad.Count));
+                Console.WriteLine(string.Format("{0} Files need updating", filesToDownload.Count));
                 Console.WriteLine();
-                var tasks = DownloadMultipleFilesAsync(filesToDownlad);
+                var tasks = DownloadMultipleFilesAsync(filesToDownload);
 
                 tasks.Wait();
                 Console.WriteLine();
@@ -111,7 +111,7 @@ namespace SMUpdater
             if (entry.path == "./checksums.json" || entry.path == "./StarMade-dedicated-server-windows.bat")
                 return; //Dont add the checsums entry to the download
 
-            filesToDownlad.Add(new DownloadListEntry()
+            filesToDownload.Add(new DownloadListEntry()
             {
                 remotePath = SMDeltaUpdate.rootURL + latestName + entry.path.Substring(1), //Remove the first '.'
                 localPath = filePath
