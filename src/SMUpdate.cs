@@ -15,9 +15,9 @@ using System.IO.Compression;
         {
             try
             {
-                string sResult_ = string.Empty;
+                string lastLine = string.Empty;
                 StringBuilder sb = new StringBuilder();
-                byte[] byte1 = new byte[8192];
+                byte[] buffer = new byte[8192];
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@"http://files.star-made.org/checksum");
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
@@ -28,10 +28,10 @@ using System.IO.Compression;
 
                     do
                     {
-                        count = resStream.Read(byte1, 0, byte1.Length);
+                        count = resStream.Read(buffer, 0, buffer.Length);
                         if (count != 0)
                         {
-                            tempString = Encoding.ASCII.GetString(byte1, 0, count);
+                            tempString = Encoding.ASCII.GetString(buffer, 0, count);
                             sb.Append(tempString);
                         }
                     }
@@ -39,18 +39,18 @@ using System.IO.Compression;
                 }
 
                 StringReader stringReader = new StringReader(sb.ToString());
-                string hacked_result = string.Empty;
+                string line = string.Empty;
                 do
                 {
-                    hacked_result = stringReader.ReadLine();
-                    if (hacked_result != null)
+                    line = stringReader.ReadLine();
+                    if (line != null)
                     {
-                        sResult_ = hacked_result;
+                        lastLine = line;
                     }
                 }
-                while (hacked_result != null);
+                while (line != null);
 
-                return sResult_.Substring(0, 30);
+                return lastLine.Substring(0, 30);
 
             }
             catch (Exception)
@@ -65,10 +65,10 @@ using System.IO.Compression;
             {
 
 
-                string sResult_ = string.Empty;
+                string lastLine = string.Empty;
                 string sResult = string.Empty;
                 StringBuilder sb = new StringBuilder();
-                byte[] byte1 = new byte[8192];
+                byte[] buffer = new byte[8192];
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@"http://files.star-made.org/checksum");
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
@@ -79,10 +79,10 @@ using System.IO.Compression;
 
                     do
                     {
-                        count = resStream.Read(byte1, 0, byte1.Length);
+                        count = resStream.Read(buffer, 0, buffer.Length);
                         if (count != 0)
                         {
-                            tempString = Encoding.ASCII.GetString(byte1, 0, count);
+                            tempString = Encoding.ASCII.GetString(buffer, 0, count);
                             sb.Append(tempString);
                         }
                     }
@@ -90,18 +90,18 @@ using System.IO.Compression;
                 }
 
                 StringReader stringReader = new StringReader(sb.ToString());
-                string hacked_result = string.Empty;
+                string line = string.Empty;
                 do
                 {
-                    hacked_result = stringReader.ReadLine();
-                    if (hacked_result != null)
+                    line = stringReader.ReadLine();
+                    if (line != null)
                     {
-                        sResult_ = hacked_result;
+                        lastLine = line;
                     }
                 }
-                while (hacked_result != null);
+                while (line != null);
 
-                sResult = sResult_.Substring(0, 30);
+                sResult = lastLine.Substring(0, 30);
                 return @"http://files.star-made.org/build/" + sResult + ".zip";
 
             }

@@ -134,9 +134,9 @@ namespace SMUpdater
             }
         }
 
-        static async Task DownloadMultipleFilesAsync(List<DownloadListEntry> doclist)
+        static async Task DownloadMultipleFilesAsync(List<DownloadListEntry> downloadList)
         {
-            await Task.WhenAll(doclist.Select(fileToDownload => DownloadFileAsync(fileToDownload)));
+            await Task.WhenAll(downloadList.Select(fileToDownload => DownloadFileAsync(fileToDownload)));
         }
 
 
