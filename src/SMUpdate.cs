@@ -66,7 +66,6 @@ using System.IO.Compression;
 
 
                 string lastLine = string.Empty;
-                string sResult = string.Empty;
                 StringBuilder sb = new StringBuilder();
                 byte[] buffer = new byte[8192];
 
@@ -101,8 +100,7 @@ using System.IO.Compression;
                 }
                 while (line != null);
 
-                sResult = lastLine.Substring(0, 30);
-                return @"http://files.star-made.org/build/" + sResult + ".zip";
+                return @"http://files.star-made.org/build/" + lastLine.Substring(0, 30) + ".zip";
 
             }
             catch (Exception)

@@ -84,7 +84,7 @@ namespace SMUpdater
                         AddToDownloadList(entry, filePath);
                     }
                 }
-                Console.WriteLine(string.Format("Verifying - {0}%",(((float)i/((float)latestChecksums.entries.Count))*100).ToString("0.00")));
+                Console.WriteLine(string.Format("Verifying - {0}%",(((float)i/latestChecksums.entries.Count)*100).ToString("0.00")));
             }
 
             //If files need to be dowloaded - download them async
